@@ -33,6 +33,7 @@ namespace ElneRen.TunnelCheck
         private string _reportText = "";
 
         private Thread _worker;
+        private Prober _prober;
         private volatile bool _running;
 
         private TextBox _listenPorts;
@@ -48,7 +49,7 @@ namespace ElneRen.TunnelCheck
             Text = "TunnelCheck";
             BackColor = Theme.Bg;
             ForeColor = Theme.Fg;
-            Font = Theme.UI(9f);
+            Font = Theme.UI(9f, FontStyle.Regular);
             ClientSize = new Size(1040, 700);
             MinimumSize = new Size(940, 640);
             StartPosition = FormStartPosition.CenterScreen;
@@ -92,6 +93,24 @@ namespace ElneRen.TunnelCheck
             }
             catch (DllNotFoundException) { }
             catch (EntryPointNotFoundException) { }
+        }
+
+        [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
+        private static extern int SetWindowTheme(IntPtr hwnd, string appName, string idList);
+
+        // Dark scrollbars, given once the control has a window. Systems without the DLL or the
+        // export keep the default scrollbars.
+        private static class Dark
+        {
+            public static void Scrollbars(Control c)
+            {
+                c.HandleCreated += delegate
+                {
+                    try { SetWindowTheme(c.Handle, "DarkMode_Explorer", null); }
+                    catch (DllNotFoundException) { }
+                    catch (EntryPointNotFoundException) { }
+                };
+            }
         }
 
         private void BuildHeader()
@@ -650,9 +669,9 @@ namespace ElneRen.TunnelCheck
 
         private void StartOrStop()
         {
-            // Stopping only clears the flag and leaves the worker to notice it. The button is
-            // restored later, in Finished, once the worker has actually posted back.
-            if (_running) { _running = false; _phase.Text = "Stopping..."; return; }
+            // Stopping hands the stop to the probe, which ends after the step under way. The button
+            // is restored later, in Finished, once the worker has actually posted back.
+            if (_running) { _prober.Stop(); _phase.Text = "Stopping..."; return; }
 
             string target = _target.Text.Trim();
             if (target.Length == 0)
@@ -685,13 +704,13 @@ namespace ElneRen.TunnelCheck
             _bar.Value = 0;
             _phase.ForeColor = Theme.Fg2;
 
+            var prober = _prober = new Prober(opts, new Sink(this, _log, _phase, _bar));
             _worker = new Thread(delegate()
             {
                 Findings found = null;
                 string report = "";
                 try
                 {
-                    var prober = new Prober(opts, new Sink(this, _log, _phase, _bar));
                     prober.Run();
                     found = prober.Result;
                     report = Report.Build(found, opts);
@@ -904,9 +923,9 @@ namespace ElneRen.TunnelCheck
 
         private void StopEverything()
         {
-            // Clearing the flag lets a running probe wind down, and stopping the responder frees
-            // its listening ports.
+            // A running probe winds down, and stopping the responder frees its listening ports.
             _running = false;
+            if (_prober != null) _prober.Stop();
             if (_responder != null) _responder.Stop();
         }
 

@@ -24,6 +24,7 @@ namespace ElneRen.TunnelCheck
         private IPEndPoint _targetB;
         private readonly IStatus _status;
         private int _phase;
+        private volatile bool _stop;
 
         public Prober(Options o) : this(o, null) { }
 
@@ -36,6 +37,13 @@ namespace ElneRen.TunnelCheck
         }
 
         public Findings Result { get { return _f; } }
+
+        // The step, echo packet or hold rung already under way finishes, and nothing after it
+        // starts, so what was measured stays and the rest reads "not measured".
+        public void Stop()
+        {
+            _stop = true;
+        }
 
         public bool Run()
         {
@@ -68,11 +76,11 @@ namespace ElneRen.TunnelCheck
 
             if (!Handshake()) return false;
 
-            TestMapping();
-            TestPorts();
-            TestMtu();
-            TestQuality();
-            if (_o.Idle) TestIdle();
+            if (!_stop) TestMapping();
+            if (!_stop) TestPorts();
+            if (!_stop) TestMtu();
+            if (!_stop) TestQuality();
+            if (_o.Idle && !_stop) TestIdle();
             return true;
         }
 
@@ -477,7 +485,7 @@ namespace ElneRen.TunnelCheck
             Stopwatch run = new Stopwatch();
             run.Start();
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < count && !_stop; i++)
             {
                 // The send time travels inside the request and is read back from the reply, so the
                 // RTT belongs to whichever request the reply answers, even when replies arrive
@@ -574,7 +582,7 @@ namespace ElneRen.TunnelCheck
             _f.IdleTested = true;
             foreach (int r in rungs)
             {
-                if (r > _o.IdleMaxSeconds) break;
+                if (r > _o.IdleMaxSeconds || _stop) break;
                 string txn = "t" + r.ToString(CultureInfo.InvariantCulture);
                 string[] ack = Exchange(_targetA, "HOLD", r.ToString(CultureInfo.InvariantCulture) + " " + txn, 0, 3);
                 if (ack == null) { Warn("the far end did not accept the hold request"); break; }

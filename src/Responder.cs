@@ -27,6 +27,8 @@ namespace ElneRen.TunnelCheck
         private readonly List<int> _boundUdp = new List<int>();
         private readonly List<int> _boundTcp = new List<int>();
         private readonly HashSet<Timer> _wakers = new HashSet<Timer>();
+        // How to close each socket Run opened, so Stop can give the ports back.
+        private readonly List<Action> _closers = new List<Action>();
 
         // The largest payload a single IPv4 UDP datagram can carry.
         private const int MaxUdpPayload = 65507;
@@ -52,9 +54,12 @@ namespace ElneRen.TunnelCheck
 
         public bool IsListening { get { return _boundUdp.Count > 0 && !_stop; } }
 
+        // Closing the sockets ends each loop's blocked Receive or Accept, and a HOLD still
+        // waiting finds its socket closed and sends nothing.
         public void Stop()
         {
             _stop = true;
+            lock (_closers) { foreach (Action close in _closers) close(); }
         }
 
         private void Say(string s)
@@ -79,6 +84,7 @@ namespace ElneRen.TunnelCheck
                     continue;
                 }
                 _boundUdp.Add(port);
+                lock (_closers) { _closers.Add(probeBind.Close); }
                 Thread t = new Thread(() => UdpLoop(probeBind, port));
                 t.IsBackground = true;
                 t.Start();
@@ -98,6 +104,7 @@ namespace ElneRen.TunnelCheck
                     continue;
                 }
                 _boundTcp.Add(port);
+                lock (_closers) { _closers.Add(listener.Stop); }
                 Thread thr = new Thread(() => TcpLoop(listener, port));
                 thr.IsBackground = true;
                 thr.Start();
