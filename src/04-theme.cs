@@ -108,8 +108,10 @@ namespace ElneRen.TunnelCheck
         {
             BackColor = Theme.Panel;
             Padding = new Padding(14, 12, 14, 12);
-            // Double buffering stops the border from flickering when the panel repaints.
-            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // Double buffering stops the border from flickering when the panel repaints, and
+            // ResizeRedraw repaints it whole, so no old border edge stays inside a grown card.
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+                   | ControlStyles.ResizeRedraw, true);
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -12,9 +12,12 @@ namespace ElneRen.TunnelCheck
             return bmp;
         }
 
+        // Made once and shared, so opening windows does not make a new icon handle each time.
+        private static Icon _icon;
+
         public static Icon Load()
         {
-            return Icon.FromHandle(Tile(32).GetHicon());
+            return _icon ?? (_icon = Icon.FromHandle(Tile(32).GetHicon()));
         }
     }
 }

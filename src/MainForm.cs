@@ -637,11 +637,11 @@ namespace ElneRen.TunnelCheck
             _listenLog.Clear();
             // The listener's sink has no phase label and no bar, so only the activity log is
             // updated for it.
-            _responder = new Responder(ports, tcp, true, new Sink(this, _listenLog, null, null));
+            var responder = _responder = new Responder(ports, tcp, true, new Sink(this, _listenLog, null, null));
 
             _responderThread = new Thread(delegate()
             {
-                try { _responder.Run(); }
+                try { responder.Run(); }
                 catch (Exception ex) { Post(delegate { AppendLog(_listenLog, ex.Message, Theme.Bad); }); }
             });
             _responderThread.IsBackground = true;
@@ -894,6 +894,7 @@ namespace ElneRen.TunnelCheck
             win.HandleCreated += delegate { DarkTitleBar(win.Handle); };
             win.Controls.Add(box);
             win.ShowDialog(this);
+            win.Dispose();
         }
 
         private void SaveReport()

@@ -74,13 +74,14 @@ namespace ElneRen.TunnelCheck
             _status.Detail("Target: " + _o.Host + " (" + _f.TargetAddress + ") udp/" + _o.Port.ToString(CultureInfo.InvariantCulture));
             _status.Detail("From:   " + _f.LocalAddress + ":" + _f.LocalPort.ToString(CultureInfo.InvariantCulture));
 
-            if (!Handshake()) return false;
+            if (!Handshake()) { _udp.Close(); return false; }
 
             if (!_stop) TestMapping();
             if (!_stop) TestPorts();
             if (!_stop) TestMtu();
             if (!_stop) TestQuality();
             if (_o.Idle && !_stop) TestIdle();
+            _udp.Close();
             return true;
         }
 
@@ -436,8 +437,9 @@ namespace ElneRen.TunnelCheck
                     if (x.SocketErrorCode == SocketError.MessageSize) return false;
                     return false;
                 }
+                // The far end says what size arrived, so a late answer to a smaller probe fails.
                 string[] r = Receive("MTUOK", _o.TimeoutMs);
-                if (r != null) return true;
+                if (r != null && r.Length > 2 && r[2] == payload.ToString(CultureInfo.InvariantCulture)) return true;
             }
             return false;
         }
@@ -457,7 +459,7 @@ namespace ElneRen.TunnelCheck
                 }
                 catch (SocketException) { return false; }
                 string[] r = Receive("MTUROK", _o.TimeoutMs);
-                if (r != null) return true;
+                if (r != null && r.Length > 2 && r[2] == payload.ToString(CultureInfo.InvariantCulture)) return true;
             }
             return false;
         }
@@ -622,13 +624,14 @@ namespace ElneRen.TunnelCheck
                 }
                 catch (SocketException) { return null; }
 
-                string[] r = Receive(null, _o.TimeoutMs);
+                // Only the matching answer from the port asked counts: INFOOK, MAPPED, HOLDOK.
+                string[] r = Receive(verb == Wire.Map ? Wire.Mapped : verb + "OK", _o.TimeoutMs, to);
                 if (r != null) return r;
             }
             return null;
         }
 
-        private string[] Receive(string wantVerb, int timeoutMs)
+        private string[] Receive(string wantVerb, int timeoutMs, IPEndPoint wantFrom = null)
         {
             Stopwatch sw = new Stopwatch();
             sw.Start();
@@ -646,6 +649,7 @@ namespace ElneRen.TunnelCheck
                     string verb;
                     string[] fields;
                     if (!Wire.Parse(buf, buf.Length, out verb, out fields)) continue;   // stray traffic
+                    if (wantFrom != null && !from.Equals(wantFrom)) continue;           // another port's answer
                     if (wantVerb != null && verb != wantVerb) continue;                  // a late reply is dropped, not mis-filed
                     string[] all = new string[fields.Length + 1];
                     all[0] = verb;

@@ -30,8 +30,9 @@ namespace ElneRen.TunnelCheck
         // How to close each socket Run opened, so Stop can give the ports back.
         private readonly List<Action> _closers = new List<Action>();
 
-        // The largest payload a single IPv4 UDP datagram can carry.
-        private const int MaxUdpPayload = 65507;
+        // The largest reply MTUR sends: the UDP body of a 1500-byte IPv4 frame, the most the
+        // probe asks for. Larger ones would let a small forged request flood someone else.
+        private const int MaxMtuReply = 1472;
 
         public Responder(List<int> udpPorts, List<int> tcpPorts, bool verbose)
             : this(udpPorts, tcpPorts, verbose, null)
@@ -215,8 +216,7 @@ namespace ElneRen.TunnelCheck
                 string count = args.Length > 0 ? args[0] : "0";
                 int size = args.Length > 1 ? ParseInt(args[1], 0) : 0;
 
-                // A size no datagram can carry could never be sent anyway.
-                if (size > MaxUdpPayload) { return; }
+                if (size > MaxMtuReply) { return; }
 
                 SendBig(client, from, Wire.MtuROk, count + " "
                         + size.ToString(CultureInfo.InvariantCulture), size);

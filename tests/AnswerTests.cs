@@ -152,7 +152,7 @@ namespace ElneRen.TunnelCheck.Tests
                 {
                     Assert.Null(FarEnd.Ask(c, 47190, "HOLD", "0 h", 0, 300));
                     Assert.Null(FarEnd.Ask(c, 47190, "HOLD", "1801 h", 0, 300));
-                    Assert.Null(FarEnd.Ask(c, 47190, "MTUR", "1 65508", 0, 300));
+                    Assert.Null(FarEnd.Ask(c, 47190, "MTUR", "1 1473", 0, 300));
                     Assert.Null(FarEnd.Ask(c, 47190, "NOSUCH", "", 0, 300));
                     Assert.Equal("HOLDOK 1800 h", FarEnd.Words(FarEnd.Ask(c, 47190, "HOLD", "1800 h")));
                 }

@@ -1,7 +1,6 @@
 using System;
-using System.Net;
+using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace ElneRen.TunnelCheck.Tests
@@ -14,35 +13,19 @@ namespace ElneRen.TunnelCheck.Tests
         {
             private readonly UdpClient _a, _b;
 
-            public NattedFarEnd(int port, string seenOnA, string seenOnB)
+            public NattedFarEnd(int port, string seenOnA, string seenOnB, int copies = 1)
             {
                 string bound = seenOnB == null ? port.ToString() : port + "," + (port + 1);
-                _a = Answer(port, bound, seenOnA);
-                if (seenOnB != null) _b = Answer(port + 1, bound, seenOnB);
+                _a = Answer(port, bound, seenOnA, copies);
+                if (seenOnB != null) _b = Answer(port + 1, bound, seenOnB, copies);
             }
 
-            private static UdpClient Answer(int port, string bound, string seen)
+            // Each answer is sent copies times, as a path that duplicates or a retry answered late.
+            private static UdpClient Answer(int port, string bound, string seen, int copies)
             {
-                var c = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
-                new Thread(() =>
-                {
-                    var from = new IPEndPoint(IPAddress.Any, 0);
-                    try
-                    {
-                        while (true)
-                        {
-                            byte[] d = c.Receive(ref from);
-                            string verb; string[] args;
-                            if (!Wire.Parse(d, d.Length, out verb, out args)) continue;
-                            byte[] reply = verb == Wire.Info ? Wire.Build(Wire.InfoOk, "1.1 " + bound + " -", 0)
-                                         : Wire.Build(Wire.Mapped, args[0] + " " + seen, 0);
-                            c.Send(reply, reply.Length, from);
-                        }
-                    }
-                    catch (SocketException) { }
-                    catch (ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
-                return c;
+                return FarEnd.Fake(port, (verb, args, size) => Enumerable.Repeat(
+                    verb == Wire.Info ? Wire.Build(Wire.InfoOk, "1.1 " + bound + " -", 0)
+                                      : Wire.Build(Wire.Mapped, args[0] + " " + seen, 0), copies));
             }
 
             public void Dispose()
@@ -72,6 +55,20 @@ namespace ElneRen.TunnelCheck.Tests
                 Assert.Equal(verdict, f.NatVerdict);
                 Assert.Equal(cgnat, f.BehindCgnat);
                 Assert.Equal(cgnat, Report.Build(f, o).Contains("behind carrier-grade NAT"));
+            }
+        }
+
+        [Fact]
+        public void ALateCopyOfOneAnswerIsNotTakenForTheNext()
+        {
+            using (new NattedFarEnd(47250, "198.51.100.7:40000", "198.51.100.7:40001", 2))
+            {
+                var o = new Options { Host = "127.0.0.1", Port = 47250 };
+                var sink = new StopAt("Which ports", 0);
+                var prober = sink.Prober = new Prober(o, sink);
+                Assert.True(prober.Run());
+                Assert.Equal("198.51.100.7:40000", prober.Result.MappedA);
+                Assert.Equal("198.51.100.7:40001", prober.Result.MappedB);
             }
         }
     }

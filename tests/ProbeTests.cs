@@ -169,6 +169,30 @@ namespace ElneRen.TunnelCheck.Tests
             }
             finally { far.Stop(); }
         }
+
+        [Fact]
+        public void ALateAnswerToASmallerProbeDoesNotPassALargerOne()
+        {
+            // A path that carries 1000 bytes each way, where every larger probe meets the late
+            // answer to the last one that got through.
+            byte[] lastOut = null, lastIn = null;
+            using (FarEnd.Fake(47260, (verb, args, size) =>
+            {
+                if (verb == Wire.Mtu && size <= 1000) lastOut = Wire.Build(Wire.MtuOk, args[0] + " " + size + " 127.0.0.1:1", 0);
+                if (verb == Wire.MtuR && int.Parse(args[1]) <= 1000) lastIn = Wire.Build(Wire.MtuROk, args[0] + " " + args[1], int.Parse(args[1]));
+                return new[] { verb == Wire.Info ? Wire.Build(Wire.InfoOk, "1.1 47260 -", 0)
+                             : verb == Wire.Mtu ? lastOut : verb == Wire.MtuR ? lastIn
+                             : Wire.Build(Wire.Mapped, "a 127.0.0.1:1", 0) };
+            }))
+            {
+                var o = new Options { Host = "127.0.0.1", Port = 47260 };
+                var sink = new StopAt("Loss and jitter", 0);
+                var prober = sink.Prober = new Prober(o, sink);
+                Assert.True(prober.Run());
+                Assert.Equal(1000, prober.Result.ForwardPayload);
+                Assert.Equal(1000, prober.Result.ReversePayload);
+            }
+        }
     }
 
     // Presses the prober's stop a while after the named step begins.

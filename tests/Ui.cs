@@ -148,6 +148,30 @@ namespace ElneRen.TunnelCheck.Tests
             catch (SocketException) { return null; }
         }
 
+        // A far end made up by the test on 127.0.0.1: each request that parses is handed to answer
+        // with its size, and every datagram answer gives back is sent to the sender.
+        public static UdpClient Fake(int port, Func<string, string[], int, IEnumerable<byte[]>> answer)
+        {
+            var c = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            new Thread(() =>
+            {
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                try
+                {
+                    while (true)
+                    {
+                        byte[] d = c.Receive(ref from);
+                        string verb; string[] args;
+                        if (!Wire.Parse(d, d.Length, out verb, out args)) continue;
+                        foreach (byte[] reply in answer(verb, args, d.Length)) c.Send(reply, reply.Length, from);
+                    }
+                }
+                catch (SocketException) { }
+                catch (ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+            return c;
+        }
+
         public static string Words(byte[] reply)
         {
             string verb; string[] args;
