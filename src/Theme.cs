@@ -167,17 +167,17 @@ namespace ElneRen.TunnelCheck
     // Labelled metric card.
     sealed class Stat : Card
     {
-        readonly Label _n, _l, _sub;
+        readonly Label _value, _caption, _sub;
 
         public Stat(string caption)
         {
             Padding = new Padding(12, 10, 12, 10);
-            _l = Theme.Text(caption.ToUpperInvariant(), 7.5f, FontStyle.Bold, Theme.Fg3);
-            _l.Location = new Point(12, 9);
-            Controls.Add(_l);
-            _n = Theme.Text("-", 19f, FontStyle.Bold, Theme.Fg);
-            _n.Location = new Point(11, 24);
-            Controls.Add(_n);
+            _caption = Theme.Text(caption.ToUpperInvariant(), 7.5f, FontStyle.Bold, Theme.Fg3);
+            _caption.Location = new Point(12, 9);
+            Controls.Add(_caption);
+            _value = Theme.Text("-", 19f, FontStyle.Bold, Theme.Fg);
+            _value.Location = new Point(11, 24);
+            Controls.Add(_value);
             _sub = Theme.Text("", 7.5f, FontStyle.Regular, Theme.Fg3);
             _sub.Location = new Point(12, 56);
             Controls.Add(_sub);
@@ -185,8 +185,8 @@ namespace ElneRen.TunnelCheck
 
         public void Set(string value, string sub, Color colour)
         {
-            _n.Text = value;
-            _n.ForeColor = colour;
+            _value.Text = value;
+            _value.ForeColor = colour;
             // A null sub shows as empty.
             _sub.Text = sub ?? "";
         }
