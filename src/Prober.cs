@@ -129,7 +129,7 @@ namespace ElneRen.TunnelCheck
             Step("Reaching the far end");
             // Reply fields, in order: verb, far-end version, bound UDP ports as CSV, bound TCP
             // ports as CSV. Missing fields leave those lists empty.
-            string[] reply = Exchange(_targetA, "INFO", "", 0, 4);
+            string[] reply = Exchange(_targetA, Wire.Info, "", 0, 4);
             if (reply == null)
             {
                 Fail("No answer on udp/" + _o.Port.ToString(CultureInfo.InvariantCulture) + ".");
@@ -169,7 +169,7 @@ namespace ElneRen.TunnelCheck
         private void TestMapping()
         {
             Step("How the NAT in the middle behaves");
-            string[] a = Exchange(_targetA, "MAP", "a", 0, 3);
+            string[] a = Exchange(_targetA, Wire.Map, "a", 0, 3);
             if (a == null || a.Length < 3)
             {
                 Warn("no answer; NAT behaviour not determined");
@@ -182,7 +182,7 @@ namespace ElneRen.TunnelCheck
             bool bBound = _farUdp.Contains(_o.Port + 1);
             if (bBound)
             {
-                string[] b = Exchange(_targetB, "MAP", "b", 0, 3);
+                string[] b = Exchange(_targetB, Wire.Map, "b", 0, 3);
                 if (b != null && b.Length >= 3) _f.MappedB = b[2];
             }
             _f.MappingTested = true;
@@ -280,7 +280,7 @@ namespace ElneRen.TunnelCheck
                 else
                 {
                     IPEndPoint to = new IPEndPoint(IPAddress.Parse(_f.TargetAddress), p);
-                    string[] reply = Exchange(to, "MAP", "p", 0, 2);
+                    string[] reply = Exchange(to, Wire.Map, "p", 0, 2);
                     r.Reached = (reply != null);
                     r.Note = r.Reached ? "" : "no answer";
                 }
@@ -427,7 +427,7 @@ namespace ElneRen.TunnelCheck
                 byte[] pkt;
                 try
                 {
-                    pkt = Wire.Build("MTU", i.ToString(CultureInfo.InvariantCulture), payload);
+                    pkt = Wire.Build(Wire.Mtu, i.ToString(CultureInfo.InvariantCulture), payload);
                     _udp.Send(pkt, pkt.Length, _targetA);
                 }
                 catch (SocketException x)
@@ -438,7 +438,7 @@ namespace ElneRen.TunnelCheck
                     return false;
                 }
                 // The far end says what size arrived, so a late answer to a smaller probe fails.
-                string[] r = Receive("MTUOK", _o.TimeoutMs);
+                string[] r = Receive(Wire.MtuOk, _o.TimeoutMs);
                 if (r != null && r.Length > 2 && r[2] == payload.ToString(CultureInfo.InvariantCulture)) return true;
             }
             return false;
@@ -454,11 +454,11 @@ namespace ElneRen.TunnelCheck
                 byte[] pkt;
                 try
                 {
-                    pkt = Wire.Build("MTUR", args, 0);
+                    pkt = Wire.Build(Wire.MtuR, args, 0);
                     _udp.Send(pkt, pkt.Length, _targetA);
                 }
                 catch (SocketException) { return false; }
-                string[] r = Receive("MTUROK", _o.TimeoutMs);
+                string[] r = Receive(Wire.MtuROk, _o.TimeoutMs);
                 if (r != null && r.Length > 2 && r[2] == payload.ToString(CultureInfo.InvariantCulture)) return true;
             }
             return false;
@@ -497,13 +497,13 @@ namespace ElneRen.TunnelCheck
                 byte[] pkt;
                 try
                 {
-                    pkt = Wire.Build("ECHO", args, payload);
+                    pkt = Wire.Build(Wire.Echo, args, payload);
                     _udp.Send(pkt, pkt.Length, _targetA);
                     _f.Sent++;
                 }
                 catch (SocketException) { continue; }
 
-                string[] r = Receive("ECHOOK", _o.TimeoutMs);
+                string[] r = Receive(Wire.EchoOk, _o.TimeoutMs);
                 if (r == null || r.Length < 3) continue;
                 int idx = Responder.ParseInt(r[1], -1);
                 // Indices outside this run, such as garbage or a reply left over from something
@@ -586,13 +586,13 @@ namespace ElneRen.TunnelCheck
             {
                 if (r > _o.IdleMaxSeconds || _stop) break;
                 string txn = "t" + r.ToString(CultureInfo.InvariantCulture);
-                string[] ack = Exchange(_targetA, "HOLD", r.ToString(CultureInfo.InvariantCulture) + " " + txn, 0, 3);
+                string[] ack = Exchange(_targetA, Wire.Hold, r.ToString(CultureInfo.InvariantCulture) + " " + txn, 0, 3);
                 if (ack == null) { Warn("the far end did not accept the hold request"); break; }
 
                 // The far end is asked to stay silent for r seconds and then send WAKE. The extra
                 // 8 s allows for transit time and timer slack. If the mapping has expired, WAKE
                 // never arrives and this times out.
-                string[] wake = Receive("WAKE", r * 1000 + 8000);
+                string[] wake = Receive(Wire.Wake, r * 1000 + 8000);
                 if (wake != null)
                 {
                     Detail(string.Format(CultureInfo.InvariantCulture, "silent for {0} s - still open", r));
