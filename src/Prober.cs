@@ -33,7 +33,7 @@ namespace ElneRen.TunnelCheck
             _o = o;
             // A null status is replaced with NullStatus, so the reporting calls below never need a
             // null check.
-            _status = status == null ? (IStatus)new NullStatus() : status;
+            _status = status == null ? new NullStatus() : status;
         }
 
         public Findings Result { get { return _f; } }
@@ -204,7 +204,7 @@ namespace ElneRen.TunnelCheck
                 _f.NatVerdict = "NAT present, type not determined";
                 _f.NatDetail = "The far end did not have a second port bound (udp/" + (_o.Port + 1).ToString(CultureInfo.InvariantCulture) + "), so endpoint independence could not be tested.";
             }
-            else if (PortOf(_f.MappedA) == PortOf(_f.MappedB) && HostOf(_f.MappedA) == HostOf(_f.MappedB))
+            else if (aPort == PortOf(_f.MappedB) && aHost == HostOf(_f.MappedB))
             {
                 _f.NatVerdict = "endpoint-independent mapping";
                 _f.NatDetail = "The same outside port was used for two different destinations. This is the well-behaved kind: a direct tunnel can normally be established, and hole punching works.";
@@ -310,11 +310,10 @@ namespace ElneRen.TunnelCheck
 
         private void ReportPort(PortResult r)
         {
-            Action<string> d = Detail;
             string state = !r.BoundAtFarEnd ? "skipped" : (r.Reached ? "passes" : "BLOCKED");
             string line = string.Format(CultureInfo.InvariantCulture, "    {0}/{1,-5} {2}", r.Protocol, r.Port, state);
             if (!string.IsNullOrEmpty(r.Note)) line += "  (" + r.Note + ")";
-            d(line);
+            Detail(line);
         }
 
         // A connection that is refused still proves the path and the far end are
@@ -430,11 +429,11 @@ namespace ElneRen.TunnelCheck
                     pkt = Wire.Build(Wire.Mtu, i.ToString(CultureInfo.InvariantCulture), payload);
                     _udp.Send(pkt, pkt.Length, _targetA);
                 }
-                catch (SocketException x)
+                catch (SocketException)
                 {
-                    // MessageSize here means the local stack itself refused to send
-                    // it (DF set and payload above the path MTU it knows of).
-                    if (x.SocketErrorCode == SocketError.MessageSize) return false;
+                    // Any send error means this size is not carried. MessageSize here means the
+                    // local stack itself refused to send it (DF set and payload above the path
+                    // MTU it knows of).
                     return false;
                 }
                 // The far end says what size arrived, so a late answer to a smaller probe fails.
@@ -673,7 +672,7 @@ namespace ElneRen.TunnelCheck
         {
             _phase++;
             // The reported percentage is clamped so it never exceeds 100.
-            int pct = _phase * 100 / (7);
+            int pct = _phase * 100 / 7;
             _status.Progress(pct > 100 ? 100 : pct);
         }
     }
