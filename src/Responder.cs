@@ -74,28 +74,26 @@ namespace ElneRen.TunnelCheck
 
             List<Thread> threads = new List<Thread>();
 
-            foreach (int p in _wantUdp) {
-                UdpClient probeBind;
-                int port = p;
+            foreach (int port in _wantUdp) {
+                UdpClient client;
                 try {
-                    probeBind = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+                    client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
                 }
                 catch (SocketException ex) {
                     _status.Warn("udp/" + port + " could not be bound: " + ShortSocketError(ex));
                     continue;
                 }
                 _boundUdp.Add(port);
-                lock (_closers) { _closers.Add(probeBind.Close); }
-                Thread t = new Thread(() => UdpLoop(probeBind, port));
+                lock (_closers) { _closers.Add(client.Close); }
+                Thread t = new Thread(() => UdpLoop(client, port));
                 t.IsBackground = true;
                 t.Start();
                 threads.Add(t);
                 Say("udp/" + port + " listening");
             }
 
-            foreach (int t in _wantTcp) {
+            foreach (int port in _wantTcp) {
                 TcpListener listener;
-                int port = t;
                 try {
                     listener = new TcpListener(IPAddress.Any, port);
                     listener.Start();
@@ -239,13 +237,12 @@ namespace ElneRen.TunnelCheck
 
                 IPEndPoint target = new IPEndPoint(from.Address, from.Port);
                 int waitMs = seconds * 1000;
-                string tok = token;
 
                 // A timer rather than a sleeping thread, so waiting holds
                 // cost no thread each.
                 Timer waker = null;
                 waker = new Timer(_ => {
-                    try { Send(client, target, Wire.Wake, tok, 0); }
+                    try { Send(client, target, Wire.Wake, token, 0); }
                     catch (SocketException) { }
                     catch (ObjectDisposedException) { }
                     finally {
