@@ -633,7 +633,7 @@ namespace ElneRen.TunnelCheck
             if (!ports.Contains(ports[0] + 1)) ports.Add(ports[0] + 1);
 
             // TCP 443 and 80 are answered as well, matching the TCP fallback the tester checks.
-            var tcp = new List<int>(new int[] { 443, 80 });
+            var tcp = new List<int>(Options.DefaultTcp);
             _listenLog.Clear();
             // The listener's sink has no phase label and no bar, so only the activity log is
             // updated for it.
@@ -720,11 +720,7 @@ namespace ElneRen.TunnelCheck
                     report = "The test stopped: " + ex.Message;
                     Post(delegate { AppendLog(_log, ex.Message, Theme.Bad); });
                 }
-                // The result and report are copied into fresh locals before posting, so the UI
-                // delegate captures the values as they stood when the worker ended.
-                Findings f = found;
-                string r = report;
-                Post(delegate { Finished(f, r); });
+                Post(delegate { Finished(found, report); });
             });
             _worker.IsBackground = true;
             _worker.Start();
@@ -808,16 +804,16 @@ namespace ElneRen.TunnelCheck
             int path = f.PathMtu;
             if (path > 0)
             {
-                int wg = path - 60;
-                int ike = path - 90;
-                int mss = wg - 40;
+                int wg = path - Report.WireGuardOverhead;
+                int ipsecLo = path - Report.IpsecOverheadWorst;
+                int mss = wg - Report.TcpHeaders;
                 _mtu.Set(path.ToString(CultureInfo.InvariantCulture), "bytes", Theme.Fg);
                 _wg.Set(wg.ToString(CultureInfo.InvariantCulture), "bytes", Theme.Accent);
                 _mss.Set(mss.ToString(CultureInfo.InvariantCulture), "WireGuard", Theme.Accent);
                 _mtuMath.Text =
                     "WireGuard  " + path + " - 60 = " + wg +
-                    "      IPsec  " + path + " - 90 to - 73 = " + ike + " to " + (path - 73) + "\r\n" +
-                    "MSS clamp  tunnel MTU - 40   ->   WireGuard " + mss + ",   IPsec " + (ike - 40);
+                    "      IPsec  " + path + " - 90 to - 73 = " + ipsecLo + " to " + (path - Report.IpsecOverheadTypical) + "\r\n" +
+                    "MSS clamp  tunnel MTU - 40   ->   WireGuard " + mss + ",   IPsec " + (ipsecLo - Report.TcpHeaders);
             }
 
             if (f.IdleTested && f.IdleSurvivedSeconds > 0)
